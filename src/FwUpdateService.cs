@@ -31,8 +31,8 @@ namespace IXVEVO.Hinch.Host.FwUpdate
         }
 
         /// <summary>
-        /// Returns UpdateFound only when the recipe was copied, parsed and its module list read.
-        /// Whether the recipe version is newer than the display's is not checked here.
+        /// Returns UpdateFound only when the recipe was copied, parsed and its module list read, and
+        /// the recipe version is newer than the display's.
         /// </summary>
         internal FirmwareUpdateError CheckRecipeXml()
         {

@@ -83,7 +83,8 @@ namespace IXVEVO.Hinch.Host.FwUpdate
         }
 
         /// <summary>
-        /// The returned flag only means the module list was read. A recipe with no Module elements
+        /// The returned flag means the module list was read and the private overload finds the
+        /// recipe's PackageVersion newer than the display's. A recipe with no Module elements
         /// leaves Module null, AddRange throws, and the flag stays false. The second tuple item is
         /// the recipe's PackageVersion, whatever it is.
         /// </summary>
@@ -94,7 +95,7 @@ namespace IXVEVO.Hinch.Host.FwUpdate
             try
             {
                recipeModuleCollection.AddRange(this.rawRecipeCollection.Module);
-               checkNewPackage = true;
+               checkNewPackage = this.CheckFwVersion(this.rawRecipeCollection.PackageVersion, currentdisplayPackageVersion);
             }
             catch (Exception ex)
             {

@@ -56,12 +56,24 @@ namespace IXVEVO.Hinch.Host.FwUpdate.Tests
             Assert.Equal(Tuple.Create(false, FirmwareFlashStatus.FirmwareFileNotFound), this.Update());
         }
 
+        /// <summary>
+        /// Equal, older, and a version that doesn't parse (and would leave %TEMP%\HPDS).
+        /// </summary>
         [Theory]
-        [InlineData("1.2.0")]
+        [InlineData("1.0.0")]
+        [InlineData("0.9.0")]
         [InlineData("..\\x")]
-        public void DoFirmwareUpdate_NoZipOrVersionLeavingTempFolder_IsFirmwareFileCopyError(string packageVersion)
+        public void DoFirmwareUpdate_RecipeNotNewerThanDisplay_IsFirmwareFileNotFound(string packageVersion)
         {
             this.BuildShare(packageVersion, zip: false);
+
+            Assert.Equal(Tuple.Create(false, FirmwareFlashStatus.FirmwareFileNotFound), this.Update());
+        }
+
+        [Fact]
+        public void DoFirmwareUpdate_NoZip_IsFirmwareFileCopyError()
+        {
+            this.BuildShare("1.2.0", zip: false);
 
             Assert.Equal(Tuple.Create(false, FirmwareFlashStatus.FirmwareFileCopyError), this.Update());
         }
