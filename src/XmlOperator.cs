@@ -13,11 +13,11 @@ namespace IXVEVO.Hinch.Host.FwUpdate
 
     /// <summary>
     /// Holds one parsed recipe. ParseRecipeXmlFromString must succeed before either CheckFwVersion
-    /// overload is used, since both read rawRecipeCollection.
+    /// overload is used, since both read the parsed recipe.
     /// </summary>
     public class RecipeLoader
     {
-        private Recipe rawRecipeCollection;
+        private Recipe recipe;
         private readonly StringReader recipeFile;
         private readonly ILogger logger = null;
 
@@ -32,7 +32,7 @@ namespace IXVEVO.Hinch.Host.FwUpdate
             try
             {
                 var serializer = new XmlSerializer(typeof(Recipe));
-                this.rawRecipeCollection = (Recipe)serializer.Deserialize(this.recipeFile);
+                this.recipe = (Recipe)serializer.Deserialize(this.recipeFile);
                 return true;
             }
             catch (Exception ex)
@@ -51,10 +51,10 @@ namespace IXVEVO.Hinch.Host.FwUpdate
             this.logger.WriteLog(EventLevel.Informational, "recipeVersion " + recipeVersion + " displayPackageVersion" + displayPackageVersion);
             try
             {
-                var newFwMajorVersion = new Version(recipeVersion);
-                var currentFwMajorVersion = new Version(displayPackageVersion);
+                var newFwVersion = new Version(recipeVersion);
+                var currentFwVersion = new Version(displayPackageVersion);
 
-                var comparisonResult = newFwMajorVersion.CompareTo(currentFwMajorVersion);
+                var comparisonResult = newFwVersion.CompareTo(currentFwVersion);
                 if (comparisonResult > 0)
                 {
                     this.logger.WriteLog(EventLevel.Informational, "recipePackageVersion is greater");
@@ -94,15 +94,15 @@ namespace IXVEVO.Hinch.Host.FwUpdate
             recipeModuleCollection = new List<Module>();
             try
             {
-               recipeModuleCollection.AddRange(this.rawRecipeCollection.Module);
-               checkNewPackage = this.CheckFwVersion(this.rawRecipeCollection.PackageVersion, currentdisplayPackageVersion);
+               recipeModuleCollection.AddRange(this.recipe.Module);
+               checkNewPackage = this.CheckFwVersion(this.recipe.PackageVersion, currentdisplayPackageVersion);
             }
             catch (Exception ex)
             {
                 this.logger?.LogException(ex);
             }
 
-            return Tuple.Create(checkNewPackage, this.rawRecipeCollection.PackageVersion);
+            return Tuple.Create(checkNewPackage, this.recipe.PackageVersion);
         }
 
         /// <summary>
@@ -193,17 +193,17 @@ namespace IXVEVO.Hinch.Host.FwUpdate
                 var digitalSigInstance = new DigitalSignatureChecker(this.logger);
                 var defaultInstallFolder = path;
 
-                foreach (var signefile in Directory.EnumerateFiles(defaultInstallFolder, "*.exe", SearchOption.AllDirectories))
+                foreach (var filePath in Directory.EnumerateFiles(defaultInstallFolder, "*.exe", SearchOption.AllDirectories))
                 {
-                    if (digitalSigInstance.CheckSignature(signefile) == false)
+                    if (digitalSigInstance.CheckSignature(filePath) == false)
                     {
                         return false;
                     }
                 }
 
-                foreach (var signefile in Directory.EnumerateFiles(defaultInstallFolder, "*.dll", SearchOption.AllDirectories))
+                foreach (var filePath in Directory.EnumerateFiles(defaultInstallFolder, "*.dll", SearchOption.AllDirectories))
                 {
-                    if (digitalSigInstance.CheckSignature(signefile) == false)
+                    if (digitalSigInstance.CheckSignature(filePath) == false)
                     {
                         return false;
                     }
@@ -249,13 +249,13 @@ namespace IXVEVO.Hinch.Host.FwUpdate
 
                 this.logger?.WriteLog(EventLevel.Informational, "Firmware signature validation success.");
                 
-                string exeName = Path.Combine(directoryPath, recipeModule.Folder, recipeModule.Executable);
+                string exePath = Path.Combine(directoryPath, recipeModule.Folder, recipeModule.Executable);
                 // The arguments string is Arguments then Firmware, separated and led by spaces.
                 // Null values become empty strings.
                 string arguments = " " + recipeModule.Arguments+ " " + recipeModule.Firmware;
                 
-                this.logger?.WriteLog(EventLevel.Informational, "Final command :" + exeName + arguments);
-                if (File.Exists(exeName))
+                this.logger?.WriteLog(EventLevel.Informational, "Final command :" + exePath + arguments);
+                if (File.Exists(exePath))
                 {
                     return this.ExecuteCommand(modulePath, recipeModule.Executable, arguments);
                 }
