@@ -191,9 +191,8 @@ namespace IXVEVO.Hinch.Host.FwUpdate
             try
             {
                 var digitalSigInstance = new DigitalSignatureChecker(this.logger);
-                var defaultInstallFolder = path;
 
-                foreach (var filePath in Directory.EnumerateFiles(defaultInstallFolder, "*.exe", SearchOption.AllDirectories))
+                foreach (var filePath in Directory.EnumerateFiles(path, "*.exe", SearchOption.AllDirectories))
                 {
                     if (digitalSigInstance.CheckSignature(filePath) == false)
                     {
@@ -201,7 +200,7 @@ namespace IXVEVO.Hinch.Host.FwUpdate
                     }
                 }
 
-                foreach (var filePath in Directory.EnumerateFiles(defaultInstallFolder, "*.dll", SearchOption.AllDirectories))
+                foreach (var filePath in Directory.EnumerateFiles(path, "*.dll", SearchOption.AllDirectories))
                 {
                     if (digitalSigInstance.CheckSignature(filePath) == false)
                     {
